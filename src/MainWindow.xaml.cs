@@ -48,7 +48,7 @@ namespace MultipleSmartCardServer
 
         public void EnableDevice(string uid)
         {
-            Process proc = new Process();
+            using Process proc = new Process();
             proc.StartInfo = new ProcessStartInfo
             {
                 FileName = "pnputil",
@@ -69,7 +69,7 @@ namespace MultipleSmartCardServer
         public void DisableDevice(string uid)
         {
             Trace.WriteLine($"pnputil /disable-device \"{uid}\"");
-            Process proc = new Process();
+            using Process proc = new Process();
             proc.StartInfo = new ProcessStartInfo
             {
                 FileName = "pnputil",
@@ -90,7 +90,7 @@ namespace MultipleSmartCardServer
 
         public KeyValuePair<string,string> ReadSmartCard()
         {
-            Process proc = new Process
+            using Process proc = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -130,7 +130,7 @@ namespace MultipleSmartCardServer
 
         public List<KeyValuePair<string, string>> GetReaders()
         {
-            Process proc = new Process
+            using Process proc = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -181,7 +181,7 @@ namespace MultipleSmartCardServer
         private void StartServer()
         {
             server = Task.Run(async() => {
-                IPAddress localAddr = IPAddress.Parse("0.0.0.0");
+                IPAddress localAddr = IPAddress.Loopback;
                 TcpListener server = new TcpListener(localAddr, 18880);
                 server.Start();
 
@@ -189,6 +189,7 @@ namespace MultipleSmartCardServer
                 {
                     Trace.WriteLine("[Server] waiting for clients...");
                     using var client = await server.AcceptTcpClientAsync();
+                    try
                     {
                         Trace.WriteLine("[Client] connected...");
 
@@ -205,6 +206,10 @@ namespace MultipleSmartCardServer
                             Thread.Sleep(500);
                             client.Close();
                         }
+                    }
+                    catch (Exception ex)
+                    {
+                        Trace.WriteLine($"[Client] failed: {ex.Message}");
                     }
                 }
             });
