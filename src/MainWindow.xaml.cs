@@ -61,7 +61,7 @@ namespace MultipleSmartCardServer
             proc.Start();
             while (!proc.StandardOutput.EndOfStream)
             {
-                string line = proc.StandardOutput.ReadLine();
+                proc.StandardOutput.ReadLine();
             }
         }
 
