@@ -195,8 +195,8 @@ namespace MultipleSmartCardServer
 
                         var data = this.ReadSmartCard();
                         Trace.WriteLine(data.ToString());
-                        await this.Dispatcher.BeginInvoke((Action)(() => { this.Txt_Name.Text = data.Key; }));
-                        await this.Dispatcher.BeginInvoke((Action)(() => { this.Txt_SN.Text = data.Value; }));
+                        await this.Dispatcher.BeginInvoke(() => { this.Txt_Name.Text = data.Key; });
+                        await this.Dispatcher.BeginInvoke(() => { this.Txt_SN.Text = data.Value; });
 
                         using (NetworkStream networkStream = client.GetStream())
                         using (var writer = new StreamWriter(networkStream) { AutoFlush = true })
